@@ -164,7 +164,7 @@ public static class BoardLocator
         // Any other status, including 401 from a password-protected board, yields null rather than
         // an exception.
         if (response.StatusCode != HttpStatusCode.OK) return null;
-        await using var body = await response.Content.ReadAsStreamAsync(ct);
+        using var body = await response.Content.ReadAsStreamAsync(ct);
         return await JsonDocument.ParseAsync(body, cancellationToken: ct);
     }
 
