@@ -105,7 +105,8 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox _page = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        /// <summary>The page's text, black on white like a page without styles.</summary>
+        private readonly Label _page = new() { Dock = DockStyle.Fill, BackColor = Color.White, ForeColor = Color.Black };
 
         public WebView2() => Controls.Add(_page);
 
