@@ -1,8 +1,6 @@
 // Stand-ins for the .NET 8 members that src/ uses and net48 lacks (Polyfill supplies the rest).
 // Each is written from its callers in src/ and does only what they need.
 using System.Net;
-using System.Net.Http;
-using System.Reflection;
 
 namespace System.Net.Http
 {
