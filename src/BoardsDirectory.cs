@@ -36,10 +36,13 @@ public static class BoardsDirectory
     /// </summary>
     public static Entry? Encode(Identity? identity, out string? problem)
     {
-        problem = identity == null ? "no identity" : string.IsNullOrWhiteSpace(identity.DeviceId) ? "no deviceId" : null;
-        if (problem != null)
+        if (identity == null || string.IsNullOrWhiteSpace(identity.DeviceId))
+        {
+            problem = identity == null ? "no identity" : "no deviceId";
             return null;
-        if (!string.IsNullOrWhiteSpace(identity!.HostLabel))
+        }
+        problem = null;
+        if (!string.IsNullOrWhiteSpace(identity.HostLabel))
             Boards.Learn(identity.HostLabel!);
         return new Entry(identity.ManagementAddress, identity.DeviceId);
     }
