@@ -132,7 +132,7 @@ public static class BoardLocator
             // whack-a-mole at its source, so collapse to one representative per
             // device rather than trusting the subtler "managed name is free"
             // rule (which only noticed a double answer a throttle late).
-            if (Boards.KnownNames().Contains(candidate)
+            if (Boards.KnownNames().SelectMany(known => new[] { Normalize(known + ".local"), Normalize(known) }).Contains(candidate)
                 || await IsOwnManagedNameAsync(candidate, deviceId, linked.Token))
             {
                 return candidate;
@@ -233,7 +233,7 @@ public static class BoardLocator
         if (holders.Length != 1)
             return false; // 0 = old firmware (can't verify), >1 = name collision.
 
-        var holder = await ProbeDeviceIdAsync(holders[0], ct);
+        var holder = await ProbeDeviceIdAsync(Normalize(holders[0]) ?? holders[0], ct);
         // Already discovering this device elsewhere in the list: nothing to add,
         // but this attempt "succeeded" so the overall sweep may stop here.
         if (holder != null && holder == deviceId)
@@ -243,7 +243,7 @@ public static class BoardLocator
 
         // The single holder didn't answer as a board, so accept only when the candidate resolves
         // to a nearby IPv4 address.
-        return ShowsAddressOtherwise(await ResolveAsync(candidate, ct), holders[0]);
+        return ShowsAddressOtherwise(await ResolveAsync(new Uri(candidate).Host, ct), holders[0]);
     }
 
     /// <summary>Board-reported device_id, or null if the address isn't a board identified by name.</summary>
@@ -279,7 +279,9 @@ public static class BoardLocator
         if (document == null)
             return null;
         var json = ParseJson("/api/identity", document.RootElement.GetRawText());
-        var values = json["managementAddresses"] as List<object>;
+        var values = json.TryGetValue("managementAddresses", out var held) && held is JsonElement { ValueKind: JsonValueKind.Array } array
+            ? JsonSerializer.Deserialize<List<object?>>(array.GetRawText())
+            : null;
         return new BoardsDirectory.Identity(
             Str(json, "boardName"),
             Str(json, "boardType"),
@@ -347,8 +349,8 @@ public static class BoardLocator
         json.TryGetValue(key, out var value) ? value?.ToString() : null;
 
     /// <summary>
-    /// A missing key counts as false.
+    /// A missing key counts as false. JSON true and the text "true" count as true.
     /// </summary>
     private static bool Truthy(Dictionary<string, object?> json, string key) =>
-        json.TryGetValue(key, out var value) && value is bool b ? b : ($"{value}" is "true");
+        json.TryGetValue(key, out var value) && value is bool b ? b : (value is JsonElement { ValueKind: JsonValueKind.True } || $"{value}" is "true");
 }

@@ -36,6 +36,8 @@ internal static class Program
         }
 
         var form = new MainForm();
+        // The handle exists before the first wake-up can arrive, as BeginInvoke needs one.
+        _ = form.Handle;
         // A background thread, so waiting never keeps the process alive. BeginInvoke moves each
         // wake-up onto the UI thread.
         new Thread(() =>

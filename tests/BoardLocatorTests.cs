@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace ReminderBoardLauncher.Tests;
 
 public class BoardLocatorTests
@@ -31,8 +33,8 @@ public class BoardLocatorTests
     [Fact]
     public async Task FindAsyncPassesOverWhatIsNotThisBoard_AndLearnsTheBoardsName()
     {
-        using var twin = Support.Board("twin", "http://twin.local"); // its name has two holders
-        using var board = Support.Board("pantry");
+        using var twin = Support.Board("twin", "twin.local", "lan-twin.local"); // its name has two holders
+        using var board = Support.Board("pantry"); // holds only its own address, given bare
 
         var found = await BoardLocator.FindAsync(
             [Support.DeadAddress(), board.Address + "/not-a-board", twin.Address, board.Address], None);
@@ -40,6 +42,13 @@ public class BoardLocatorTests
         Assert.Equal(board.Address, found);
         Assert.Contains("pantry", Boards.KnownNames());
         Assert.Null(await BoardLocator.FindAsync([Support.DeadAddress(), twin.Address], None));
+
+        // Taken too: a board whose one holder is a silent neighbouring IP, and one named as it names itself.
+        using var moved = Support.Board("nook", "127.0.0.2");
+        Assert.Equal(moved.Address, await BoardLocator.FindAsync([moved.Address], None));
+        var port = Support.FreePort();
+        using var named = new BoardServer(port, $"127.0.0.1:{port}", "device-loft", "loft board", "loft.local", "lan-loft.local");
+        Assert.Equal(named.Address, await BoardLocator.FindAsync([named.Address], None));
     }
 
     [Fact]
@@ -64,6 +73,12 @@ public class BoardLocatorTests
         Assert.Equal(new BoardsDirectory.Entry("http://cellar.local", "d-1"), BoardsDirectory.Encode(identity with { DeviceId = "d-1" }, out problem));
         Assert.Null(problem);
         Assert.Contains("cellar", Boards.KnownNames());
+
+        // As a board sends it: JSON flags, and a reply without managementAddresses still identifies the board.
+        var parsed = BoardLocator.ParseIdentity(JsonDocument.Parse("""{"provisioned":true,"setupMode":true,"managementAddresses":["10.0.0.5"],"deviceId":"d-2"}"""))!;
+        Assert.True(parsed.Provisioned && parsed.SetupMode);
+        Assert.Equal(["10.0.0.5"], parsed.ManagementAddresses);
+        Assert.NotNull(BoardsDirectory.Encode(BoardLocator.ParseIdentity(JsonDocument.Parse("""{"deviceId":"d-3"}""")), out _));
     }
 
     [Fact]
@@ -90,7 +105,7 @@ public class BoardLocatorTests
     public async Task GetHoldersAsyncTrimsAndDropsRepeatsAndBlanks_EmptyOnFailure()
     {
         using var board = Support.Board("den", " http://den.local ", "http://den.local", " ", "HTTP://den.local");
-        Assert.Equal([board.Address, "http://den.local", "HTTP://den.local"], await BoardLocator.GetHoldersAsync(board.Address, None));
+        Assert.Equal(["http://den.local", "HTTP://den.local"], await BoardLocator.GetHoldersAsync(board.Address, None));
         Assert.Empty(await BoardLocator.GetHoldersAsync(Support.DeadAddress(), None));
     }
 

@@ -32,8 +32,8 @@ internal static class Support
     public static string DeadAddress() => $"http://127.0.0.1:{FreePort()}";
 
     /// <summary>A board stand-in on a free port.</summary>
-    public static BoardServer Board(string label, params string[] furtherAddresses) =>
-        new(FreePort(), label, "device-" + label, label + " board", furtherAddresses);
+    public static BoardServer Board(string label, params string[] heldAddresses) =>
+        new(FreePort(), label, "device-" + label, label + " board", heldAddresses);
 
     public static void Until(Func<bool> condition, int seconds = 20)
     {

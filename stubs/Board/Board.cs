@@ -1,6 +1,6 @@
 // Stand-in for a reminder board: the web server on a Raspberry Pi that these machines don't have.
 // It answers what the launcher asks of a board, from its arguments:
-//   mono Board.exe PORT LABEL DEVICE-ID TITLE [FURTHER-ADDRESS ...]
+//   mono Board.exe PORT LABEL DEVICE-ID TITLE [HELD-ADDRESS ...]
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -18,13 +18,14 @@ public sealed class BoardServer : IDisposable
     private readonly string _title;
     private readonly string[] _addresses;
 
-    public BoardServer(int port, string label, string deviceId, string title, params string[] furtherAddresses)
+    /// <summary>Without held addresses given, the board holds its own, bare like a management IP.</summary>
+    public BoardServer(int port, string label, string deviceId, string title, params string[] heldAddresses)
     {
         Address = $"http://127.0.0.1:{port}";
         _label = label;
         _deviceId = deviceId;
         _title = title;
-        _addresses = [Address, .. furtherAddresses];
+        _addresses = heldAddresses.Length > 0 ? heldAddresses : [$"127.0.0.1:{port}"];
         _listener.Prefixes.Add(Address + "/");
         _listener.Start();
         _ = ServeAsync();
