@@ -152,7 +152,7 @@ public static class BoardLocator
     /// Exposure-gated probe. A board may carry an admin_password hash (it does
     /// once it's holding real access secrets, commit 785c78c); without the
     /// flag /api/identity returns 401, so this declares the limited read it
-    /// wants. Xexposures is ignored by firmware that predates hostname exposure.
+    /// wants. X-Exposures is ignored by firmware that predates hostname exposure.
     /// </summary>
     private static async Task<JsonDocument?> GetIdentityAsync(string address, CancellationToken ct)
     {
