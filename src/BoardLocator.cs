@@ -294,7 +294,7 @@ public static class BoardLocator
             Str(json, "managementAddress"),
             values == null
                 ? []
-                : [.. values.Select(value => Str(new() { ["value"] = value }, "value")).Where(value => value != null).Cast<string>()],
+                : [.. values.Select(value => value?.ToString()).OfType<string>()],
             Str(json, "deviceId"));
     }
 
