@@ -322,11 +322,10 @@ public static class BoardLocator
             return false; // no answer, or link-local: browse will wake it.
 
         var candidateBytes = candidateAddress.GetAddressBytes();
-        var holderBytes = candidateBytes.ToList();
         if (!IPAddress.TryParse(holder, out var parsedHolder)
             || parsedHolder.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
             return false; // holder reported a hostname we'd have to resolve too.
-        holderBytes = parsedHolder.GetAddressBytes().ToList();
+        var holderBytes = parsedHolder.GetAddressBytes();
         if (candidateBytes.SequenceEqual(holderBytes))
             return false; // that's just the normal IP-literal fallback.
 
